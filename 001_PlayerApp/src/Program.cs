@@ -270,7 +270,9 @@ internal static class Program
     [STAThread]
     static void Main(string[] args)
     {
+#if NETCOREAPP
         Application.SetHighDpiMode(HighDpiMode.SystemAware);
+#endif
         Application.EnableVisualStyles();
         Application.SetCompatibleTextRenderingDefault(false);
 
