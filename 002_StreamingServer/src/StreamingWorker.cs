@@ -103,7 +103,7 @@ namespace StreamingServer
             DirectoryInfo webRoot = new DirectoryInfo(Path.Combine(AppContext.BaseDirectory, "wwwroot"));
             List<string> localVideos = new List<string>();
             localVideos.AddRange(WalkDirectoryTree(webRoot, "*.mp4"));
-            localVideos.AddRange(WalkDirectoryTree(webRoot, "*.jpg4"));
+            localVideos.AddRange(WalkDirectoryTree(webRoot, "*.jpeg"));
             localVideos.AddRange(WalkDirectoryTree(webRoot, "*.jpg"));
             localVideos.AddRange(WalkDirectoryTree(webRoot, "*.gif"));
             localVideos.AddRange(WalkDirectoryTree(webRoot, "*.png"));
