@@ -17,7 +17,7 @@ namespace StreamingServer.Tests;
 public sealed class ContentSite : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private volatile string? _playlist;
+    private volatile string _playlist;
     public readonly string Url;
     public readonly ConcurrentQueue<int> Failures = new();
     /// <summary>The body of each POST and the path of each other request, in order.</summary>
@@ -40,7 +40,7 @@ public sealed class ContentSite : IDisposable
     private void Answer(HttpListenerContext context)
     {
         var response = context.Response;
-        string answer = context.Request.Url!.AbsolutePath;
+        string answer = context.Request.Url.AbsolutePath;
         if (context.Request.HttpMethod == "POST")
         {
             Requests.Enqueue(new StreamReader(context.Request.InputStream).ReadToEnd());

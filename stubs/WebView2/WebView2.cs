@@ -39,6 +39,7 @@ namespace Microsoft.Web.WebView2.Core
         public CoreWebView2Settings Settings { get; } = new CoreWebView2Settings();
 
         // There is no browser process, so this is never raised.
+#pragma warning disable CS0067
         public event EventHandler<CoreWebView2ProcessFailedEventArgs> ProcessFailed;
 
         public event EventHandler<CoreWebView2NavigationCompletedEventArgs> NavigationCompleted;
