@@ -82,11 +82,12 @@ public class PlayerForm : Form
         catch (Exception ex)
         {
             LogError($"Failed to initialize WebView2: {ex.Message}");
+            // The control added above goes before the retry adds a new one.
+            Controls.Remove(_webView);
+            _webView?.Dispose();
             // Retry after delay
             await System.Threading.Tasks.Task.Delay(5000);
             // The retry has no limit. It repeats every 5 s for as long as creation keeps failing.
-            // Each retry adds a new WebView2 control, because the catch does not remove the one
-            // added above.
             InitializeWebView();
         }
     }

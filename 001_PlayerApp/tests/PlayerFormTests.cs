@@ -100,6 +100,20 @@ public class PlayerFormTests
     }
 
     [Fact]
+    public void FailedStartIsTriedAgainWithOneBrowserControl()
+    {
+        // Mono's LocalApplicationData; the browser can't create its data folder under a file.
+        string saved = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", System.IO.Path.GetTempFileName());
+        using var site = new Site(200);
+        var form = Show(site.Url, new ManualResetEventSlim());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", saved);
+        Assert.Equal("/playlist.html", site.Next(10).Path);
+        Assert.Equal(1, (int)form.Invoke(new Func<int>(() => form.Controls.Count)));
+        Close(form);
+    }
+
+    [Fact]
     public void FailedNavigationIsTriedAgainAfterFiveSeconds()
     {
         using var site = new Site(500);

@@ -16,8 +16,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
+        /// <summary>Fails, as the runtime does, when the user-data folder can't be created.</summary>
         public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
+            if (environment?.UserDataFolder != null) System.IO.Directory.CreateDirectory(environment.UserDataFolder);
             CoreWebView2 = new CoreWebView2();
             return Task.CompletedTask;
         }
@@ -28,8 +30,10 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
+        public string UserDataFolder { get; private set; }
+
         public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
-            => Task.FromResult(new CoreWebView2Environment());
+            => Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder });
     }
 
     public class CoreWebView2
