@@ -53,7 +53,7 @@ namespace StreamingServer
                 try
                 {
                     StringContent content = new StringContent(JsonSerializer.Serialize(new { sucursalId = _options.Sucursal }), Encoding.UTF8, "application/json");
-                    HttpResponseMessage response = await _client.PostAsync(_options.Endpoint, content, stoppingToken);
+                    using HttpResponseMessage response = await _client.PostAsync(_options.Endpoint, content, stoppingToken);
                     if (response.IsSuccessStatusCode)
                     {
                         string result = await response.Content.ReadAsStringAsync(stoppingToken);
@@ -189,14 +189,14 @@ namespace StreamingServer
                 var directory = Directory.GetParent(videoPath);
                 Directory.CreateDirectory(directory.ToString());
 
-                HttpResponseMessage response = await _client.GetAsync(video.UrlContenido, cancellationToken);
+                using HttpResponseMessage response = await _client.GetAsync(video.UrlContenido, cancellationToken);
                 if (response.IsSuccessStatusCode)
                 {
                     try
                     {
                         _logger.LogInformation("downloading file: " + videoPath);
                         // CreateNew fails if the file already exists; a copy that fails partway
-                        // leaves a truncated file, which the check above then skips forever.
+                        // is deleted below, so the next cycle downloads it again.
                         using var fs = new FileStream(videoPath, FileMode.CreateNew);
                         await response.Content.CopyToAsync(fs, cancellationToken);
                         _logger.LogInformation("file saved: " + videoPath);
@@ -204,6 +204,7 @@ namespace StreamingServer
                     catch (Exception ex)
                     {
                         _logger.LogError("saving file: " + ex.Message);
+                        File.Delete(videoPath);
                     }
                 }
                 else

@@ -49,6 +49,21 @@ public class StreamingWorkerTests : IDisposable
     }
 
     [Fact]
+    public async Task ServiceStoppedDuringADownloadLeavesNoPartialFile()
+    {
+        _site.Serve(("media/a.png", "1", "1"));
+        StreamingWorker worker = null;
+        var logger = new FakeLogger<StreamingWorker>(FakeLogCollector.Create(new FakeLogCollectorOptions
+        {
+            OutputSink = line => { if (line.Contains("downloading file")) worker.StopAsync(default); }
+        }));
+        worker = new StreamingWorker(logger, new StreamingOptions { Endpoint = _site.Url + "playlist", Sucursal = 7 });
+        await worker.StartAsync(default);
+        await ContentSite.Until(() => logger.Collector.GetSnapshot().Any(r => r.Message.StartsWith("saving file")));
+        Assert.False(Stored("a.png"));
+    }
+
+    [Fact]
     public async Task ErrorsAreLoggedAndTheNextCycleTriesAgain()
     {
         _site.Failures.Enqueue(500);
