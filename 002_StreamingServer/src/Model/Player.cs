@@ -64,7 +64,7 @@ namespace StreamingServer.Model
 
         public override int GetHashCode()
         {
-            return HashCode.Combine(TiempoReproduccion, TiempoReproduccionIframe, Playlist);
+            return HashCode.Combine(TiempoReproduccion, TiempoReproduccionIframe, Playlist.Aggregate(0, HashCode.Combine));
         }
 
         public static bool operator ==(Player left, Player right)
