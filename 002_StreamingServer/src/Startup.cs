@@ -32,13 +32,13 @@ namespace StreamingServer
             app.UseStaticFiles();
             // The content folder is created before the file provider is built, since
             // PhysicalFileProvider needs an existing directory.
-            var webRoot = System.IO.Path.Combine(env.WebRootPath, Model.Player.ContentFolder);
-            System.IO.Directory.CreateDirectory(webRoot);
+            var contentPath = System.IO.Path.Combine(env.WebRootPath, Model.Player.ContentFolder);
+            System.IO.Directory.CreateDirectory(contentPath);
             // Downloaded media under wwwroot/ContentFolder is also served at /streaming, besides
             // its normal path through the first UseStaticFiles.
             app.UseStaticFiles(new StaticFileOptions
             {
-                FileProvider = new PhysicalFileProvider(Path.Combine(env.WebRootPath, Model.Player.ContentFolder)),
+                FileProvider = new PhysicalFileProvider(contentPath),
                 RequestPath = new Microsoft.AspNetCore.Http.PathString("/streaming")
             });
 
