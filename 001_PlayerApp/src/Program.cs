@@ -65,7 +65,7 @@ public class PlayerForm : Form
             settings.AreDevToolsEnabled = false;
             settings.IsZoomControlEnabled = false;
             settings.AreBrowserAcceleratorKeysEnabled = false;
-            _webView.CoreWebView2.Settings.IsGeneralAutofillEnabled = false;
+            settings.IsGeneralAutofillEnabled = false;
 
             // Handle process failures (crash recovery)
             _webView.CoreWebView2.ProcessFailed += OnProcessFailed;
